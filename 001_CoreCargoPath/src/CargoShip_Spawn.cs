@@ -22,9 +22,8 @@ namespace Core.CargoPath
         [HarmonyPostfix]
         private static void Postfix(CargoShip __instance)
         {
-            // Null-conditional call skips notification while codebase is null; CargoPath.main
-            // itself must be set.
-            CargoPath.main.codebase?.OnCargoShipSpawned(__instance);
+            // Null-conditional call skips notification while codebase is null.
+            Deployables.main.codebase?.OnCargoShipSpawned(__instance);
         }
     }
 

@@ -28,7 +28,7 @@ namespace Core.Deployables
             // object placement.
             try
             {
-                main.codebase.WorldSpawnHook(obj, strRoot);
+                main.codebase.WorldSpawnHook(obj);
             }
             catch { }
 

@@ -73,6 +73,14 @@ namespace Core.Deployables
         }
     }
 
+    /// <summary>
+    /// The map's cargo path: the positions that cargo ships patrol.
+    /// </summary>
+    public class SerializedCargoPathData
+    {
+        public List<ProtoBuf.VectorData> nodes = new List<ProtoBuf.VectorData>();
+    }
+
     public class SerializedVehicleData
     {
         public List<ProtoBuf.PrefabData> vehicles = new List<ProtoBuf.PrefabData>();

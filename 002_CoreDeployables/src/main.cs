@@ -62,6 +62,7 @@ namespace Core.Deployables
         public SerializedVehicleData serializedVehicleData;
         public SerializedVendingContainerData serializedVendingContainerData;
         public SerializedLootableContainerData serializedLootableContainerData;
+        public SerializedCargoPathData serializedCargoPathData;
         public Coroutine PrefabSpawnerThread;
 
         public bool ShutdownHook()
@@ -418,6 +419,28 @@ namespace Core.Deployables
             {
                 Debug.LogError("[Core.Deployables] No Custom loot profiles found");
             }
+            try
+            {
+                if (serializedCargoPathData == null)
+                {
+                    var data = Get_SerializedData("SerializedCargoPathData");
+                    if (data != null) serializedCargoPathData = DeSerilisePlugin<SerializedCargoPathData>(data);
+                }
+                Debug.LogWarning("[Core.Deployables] Cargo Path Nodes: " + serializedCargoPathData.nodes.Count());
+            }
+            catch
+            {
+                Debug.LogError("[Core.Deployables] No Custom cargo path found");
+            }
+        }
+
+        /* Puts a spawned cargo ship on the map's cargo path, heading for the node nearest to it */
+        public void OnCargoShipSpawned(CargoShip cargoShip)
+        {
+            // Without a path in the map the ship keeps the game's route.
+            if (serializedCargoPathData == null || serializedCargoPathData.nodes.Count == 0) return;
+            TerrainMeta.Path.OceanPatrolFar = serializedCargoPathData.nodes.Select(node => (Vector3)node).ToList();
+            cargoShip.targetNodeIndex = cargoShip.GetClosestNodeToUs();
         }
 
         public string GetContainerInfo(string cat)
@@ -815,6 +838,8 @@ namespace Core.Deployables
         public void EntitySpawned(BaseNetworkable __instance)
         {
             if (__instance == null) return;
+            // Coaling towers are kept so that DoorManipulator_DoAction can drive them.
+            if (__instance is global::CoalingTower) CoalingTower.Add(__instance as BaseEntity);
             if (__instance is LootContainer)
             {
                 var lootContainer = __instance as LootContainer;
@@ -976,6 +1001,14 @@ namespace Core.Deployables
             }
         }
 
+        /* A managed door gets its door manipulator: a hangar door by PairHangerDoor, any other by PairDoor */
+        private void PairManagedDoor(BaseEntity entity)
+        {
+            if (!(entity is Door door)) return;
+            if (door.PrefabName.Contains("hangar")) PairHangerDoor(door);
+            else PairDoor(door);
+        }
+
         private IEnumerator SpawnManagerPrefabs()
         {
             foreach (var pd in SpawnPoints)
@@ -990,12 +1023,14 @@ namespace Core.Deployables
                     entity.enableSaving = false;
                     entity.Spawn();
                     ProcessImages(entity, pd, false);
+                    PairManagedDoor(entity);
                     if (config.LogManagedSpawns)
                         Debug.LogWarning("[Core.Deployables] Spawned " + entity + " @ " + entity.transform.position.ToString());
                 }
                 else
                 {
                     ProcessImages(existing, pd, false);
+                    PairManagedDoor(existing);
                 }
                 // Spawning one prefab per frame spreads the work across many frames.
                 yield return CoroutineEx.waitForEndOfFrame;
@@ -1081,7 +1116,8 @@ namespace Core.Deployables
             }
             public void FixedUpdate()
             {
-                if (delay < Time.time)
+                // Nothing changes until the hold or the current frame's delay has run out.
+                if (delay > Time.time)
                     return;
                 if (gif == null)
                     return;
@@ -1105,12 +1141,14 @@ namespace Core.Deployables
                     }
                 }
                 
-                if (frame  >= gif.Images.Count - 1)
+                // After the last frame the animation starts again from the first.
+                if (frame >= gif.Images.Count)
                 {
                     frame = 0;
                 }
-                // The next frame is shown after the delay stored in the GIF for the current frame.
-                delay = Time.time + gif.Images[frame].Duration;
+                // The next frame is shown after the delay stored in the GIF for the current frame,
+                // which is in hundredths of a second.
+                delay = Time.time + gif.Images[frame].Duration / 100f;
                 // Only the first paintable source of the sign is animated.
                 sign.textureIDs[0] = Images[frame];
                 sign.SendNetworkUpdate();
@@ -1138,17 +1176,19 @@ namespace Core.Deployables
                 System.Drawing.Image img = new System.Drawing.Bitmap(new MemoryStream(Image));
                 // Only images with more than one time frame are split into frames. A still image
                 // leaves Images empty, and GifPlayer then has nothing to play.
-                int frames = img.GetFrameCount(System.Drawing.Imaging.FrameDimension.Time);
+                // The image's own frame dimension: Time under GDI+, Page where the GIF reports pages.
+                var dimension = new System.Drawing.Imaging.FrameDimension(img.FrameDimensionsList[0]);
+                int frames = img.GetFrameCount(dimension);
                 if (frames > 1)
                 {
-                    byte[] times = img.GetPropertyItem(0x5100).Value;
                     for (int i = 0; i < frames; i++)
                     {
-                        // The GIF frame-delay property holds one 32-bit value per frame, so frame
-                        // i's duration starts at byte offset 4*i. For example, frame 2 is read
-                        // from bytes 8 to 11.
-                        int duration = BitConverter.ToInt32(times, 4 * i);
-                        img.SelectActiveFrame(System.Drawing.Imaging.FrameDimension.Time, i);
+                        img.SelectActiveFrame(dimension, i);
+                        // The frame-delay property is read with frame i active. Under GDI+ it holds
+                        // one 32-bit value per frame, so frame i's duration starts at byte offset
+                        // 4*i; where it holds only the active frame's delay, it starts at 0.
+                        byte[] times = img.GetPropertyItem(0x5100).Value;
+                        int duration = BitConverter.ToInt32(times, times.Length >= 4 * (i + 1) ? 4 * i : 0);
                         // Each frame is copied into its own Bitmap while it is the active frame,
                         // because the source image is disposed once the loop ends.
                         mImages.Add(new AnimatedGifFrame(new System.Drawing.Bitmap(img), duration));

@@ -7,6 +7,7 @@ using ProtoBuf;
 using System.Security.Cryptography;
 
 using Rust;
+using Core.Deployables;
 
 namespace Core.NPCSpawner
 {
