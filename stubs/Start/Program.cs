@@ -58,7 +58,7 @@ public static class Program
             if (line.Trim().Length == 0) continue;
             Console.WriteLine("> " + line);
             try { Run(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is InvalidCastException) { Console.WriteLine("bad arguments: " + line); }
+            catch (Exception e) { Console.WriteLine($"bad arguments: {line} ({e.Message})"); }
         }
         ServerMgr.Instance.Shutdown();
     }
@@ -117,7 +117,8 @@ public static class Program
             case "pickup":
                 var item = Entity<BaseCombatEntity>(a[1]);
                 var picker = Player(a[2]);
-                if (item == null || picker == null) { Console.WriteLine(picker == null ? $"no player {a[2]}" : ""); break; }
+                if (picker == null) Console.WriteLine($"no player {a[2]}");
+                if (item == null || picker == null) break;
                 if (item.CanCompletePickup(picker)) { item.Kill(); Console.WriteLine($"{picker.displayName} picked up {item}"); }
                 else Console.WriteLine($"{picker.displayName} can't pick up {item}");
                 break;
