@@ -65,8 +65,7 @@ public class BaseEntity : BaseNetworkable
     [Flags]
     public enum Flags
     {
-        Placeholder = 1, On = 2, Open = 4, Locked = 8, Busy = 16,
-        Reserved1 = 32, Reserved8 = 64, Reserved11 = 128
+        Placeholder = 1, Open = 2, Locked = 4, Reserved1 = 8, Reserved8 = 16, Reserved11 = 32
     }
 
     public static readonly HashSet<BaseEntity> saveList = new HashSet<BaseEntity>();

@@ -144,8 +144,6 @@ namespace UnityEngine
         public void Invoke(Action action, float time) => Engine.Invokes.Add(new Engine.Pending(this, action, Time.time + time));
 
         public void CancelInvoke(string methodName) => Engine.Invokes.RemoveAll(p => p.Owner == this && p.Action.Method.Name == methodName);
-
-        public bool IsInvoking(Action action) => Engine.Invokes.Any(p => p.Owner == this && p.Action == action);
     }
 
     public class ScriptableObject : Object
@@ -212,7 +210,6 @@ namespace UnityEngine
     {
         public static float time => Engine.Now;
         public static float realtimeSinceStartup => Engine.Now;
-        public static float fixedDeltaTime => Engine.FrameTime;
     }
 
     public static class Debug
@@ -248,9 +245,7 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
         public static bool operator ==(Vector3 a, Vector3 b) => Distance(a, b) < 1e-5f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
