@@ -591,7 +591,7 @@ namespace Core.Deployables
                         // profile's position exactly. The return skips the loot-container checks.
                         if (pd.position == npcVending.transform.position)
                         {
-                            var data = serializedVendingContainerData.entities.Find(x => x.filename == GetContainerInfo(pd.category));
+                            var data = serializedVendingContainerData?.entities.Find(x => x.filename == GetContainerInfo(pd.category));
                             if (data != null)
                             {
                                 customVendingMachine.Add(new CustomVendingMachines(npcVending, data));
@@ -616,7 +616,7 @@ namespace Core.Deployables
                     {
                         if (pd.position == container.transform.position)
                         {
-                            var data = serializedLootableContainerData.entities.Find(x => x.filename == GetContainerInfo(pd.category));
+                            var data = serializedLootableContainerData?.entities.Find(x => x.filename == GetContainerInfo(pd.category));
                             if (data != null)
                             {
                                 customLootContainer.Add(new CustomLootContainer(container, data));
@@ -956,7 +956,9 @@ namespace Core.Deployables
                 {
                     try
                     {
-                        return entity as BaseEntity;
+                        var found = entity as BaseEntity;
+                        Pool.FreeUnmanaged(ref checkentities);
+                        return found;
                     }
                     catch { }
                 }
@@ -1119,7 +1121,7 @@ namespace Core.Deployables
                 // Nothing changes until the hold or the current frame's delay has run out.
                 if (delay > Time.time)
                     return;
-                if (gif == null)
+                if (gif == null || gif.Images.Count == 0)
                     return;
                 if (Images == null || Images.Count == 0)
                 {
@@ -1173,7 +1175,8 @@ namespace Core.Deployables
         {
             public AnimatedGif(byte[] Image)
             {
-                System.Drawing.Image img = new System.Drawing.Bitmap(new MemoryStream(Image));
+                var stream = new MemoryStream(Image);
+                System.Drawing.Image img = new System.Drawing.Bitmap(stream);
                 // Only images with more than one time frame are split into frames. A still image
                 // leaves Images empty, and GifPlayer then has nothing to play.
                 // The image's own frame dimension: Time under GDI+, Page where the GIF reports pages.
@@ -1193,8 +1196,9 @@ namespace Core.Deployables
                         // because the source image is disposed once the loop ends.
                         mImages.Add(new AnimatedGifFrame(new System.Drawing.Bitmap(img), duration));
                     }
-                    img.Dispose();
                 }
+                img.Dispose();
+                stream.Dispose();
             }
             public List<AnimatedGifFrame> Images
             {
@@ -1278,7 +1282,8 @@ namespace Core.Deployables
                 {
                     // The download blocks the calling frame, because it runs synchronously inside
                     // the coroutine.
-                    imageBytes = new WebClient().DownloadData(url);
+                    using (var client = new WebClient())
+                        imageBytes = client.DownloadData(url);
                     CachedDownloads.Add(url, imageBytes);
                 }
                 catch
