@@ -3,10 +3,6 @@ using HarmonyLib;
 using Network;
 using ProtoBuf;
 using UnityEngine;
-using UnityEngine.Playables;
-using Random = UnityEngine.Random;
-using static System.Net.Mime.MediaTypeNames;
-using VLB;
 
 
 

@@ -1,17 +1,5 @@
-using System;
-using Facepunch.Extend;
 using UnityEngine;
-using ConVar;
-using Facepunch.Math;
 using HarmonyLib;
-using Color = System.Drawing.Color;
-using Pool = Facepunch.Pool;
-using Random = System.Random;
-using Network;
-using Newtonsoft.Json.Linq;
-using UnityEngine.SceneManagement;
-using Physics = UnityEngine.Physics;
-using Time = UnityEngine.Time;
 
 namespace Core.Deployables
 {

@@ -1,12 +1,7 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.AI;
-using ProtoBuf;
 
-using System.Security.Cryptography;
-
-using Rust;
 using Core.Deployables;
 
 namespace Core.NPCSpawner

@@ -28,8 +28,6 @@ namespace Rust
     }
 }
 
-namespace Rust.Modular { public class ModularCar : BaseEntity { } }
-
 namespace Network
 {
     public class Networkable { public NetworkableId ID; }
@@ -43,9 +41,6 @@ namespace Facepunch
         public static void FreeUnmanaged<T>(ref List<T> list) { list?.Clear(); list = null; }
     }
 }
-
-namespace Facepunch.Extend { public static class StringExtensions { } }
-namespace Facepunch.Math { public static class Epoch { } }
 
 namespace ConVar
 {

@@ -300,7 +300,3 @@ namespace UnityEngine.SceneManagement
     }
 }
 
-namespace UnityEngine.AI { public class NavMeshAgent : Behaviour { } }
-namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On } }
-namespace UnityEngine.Playables { public class PlayableDirector : Behaviour { } }
-namespace VLB { public class VolumetricLightBeam : UnityEngine.MonoBehaviour { } }
