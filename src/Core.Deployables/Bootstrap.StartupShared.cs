@@ -172,7 +172,7 @@ namespace Core.Deployables
     /// pickup may complete; admins in god mode who are flying always bypass it.
     /// </summary>
     [HarmonyPatch(typeof(BaseCombatEntity), "CanCompletePickup", new System.Type[] { typeof(BasePlayer) })]
-    class BaseCombatEntity_CanPickup
+    class BaseCombatEntity_CanCompletePickup
     {
         // Both pickup and Hurt share ProtectedHook. A null HitInfo here tells it this is a pickup
         // check, not damage.
@@ -266,7 +266,7 @@ namespace Core.Deployables
     /// Harmony prefix on ServerMgr.Shutdown. Calls ShutdownHook before the server exits.
     /// </summary>
     [HarmonyPatch(typeof(ServerMgr), "Shutdown")]
-    class Bootstrap_Shutdown
+    class ServerMgr_Shutdown
     {
         /// <summary>
         /// As a prefix, this runs while server state is still intact, before the shutdown itself.

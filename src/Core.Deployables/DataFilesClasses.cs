@@ -7,7 +7,7 @@ namespace Core.Deployables
     {
         // Internal GameObject Name - ex: assets/bundled/prefabs/radtown/dmloot/dm tier1 lootbox.prefab
         public string gameobjectName = string.Empty;
-        // Ranom Delay in Minutes to Respawn this Entity
+        // Random Delay in Minutes to Respawn this Entity
         public int respawnTimeMin = 1;
         /// <summary>
         /// Upper bound of the random delay in minutes; should be at least respawnTimeMin.

@@ -10,7 +10,7 @@ namespace Core.Deployables
     {
         public string gameObjectName = null;
 
-        // Ranom Delay in Minutes to Respawn this Entity
+        // Random Delay in Minutes to Respawn this Entity
         public int respawnRateMin = 1;
         public int respawnRateMax = 1;
 
@@ -32,10 +32,10 @@ namespace Core.Deployables
             }
 
             // Stops a second entity if one already points back to this handler.
-            LootSpawnerHandler.LootRespawnManager[] keyCardSpawnManagerArr = UnityEngine.Object.FindObjectsByType<LootSpawnerHandler.LootRespawnManager>(FindObjectsSortMode.None);
-            foreach (LootSpawnerHandler.LootRespawnManager keyCardSpawnManager in keyCardSpawnManagerArr)
+            LootSpawnerHandler.LootRespawnManager[] lootRespawnManagers = UnityEngine.Object.FindObjectsByType<LootSpawnerHandler.LootRespawnManager>(FindObjectsSortMode.None);
+            foreach (LootSpawnerHandler.LootRespawnManager lootRespawnManager in lootRespawnManagers)
             {
-                if (keyCardSpawnManager.handler == this)
+                if (lootRespawnManager.handler == this)
                 {
                     Debug.LogError($"[Core.Deployables] LootSpawnerHandler for {this.gameObjectName} tried to initialize first entity but managed entity is Already spawned!");
                     return;
@@ -51,11 +51,11 @@ namespace Core.Deployables
         /// </summary>
         private void InitializeRandomCrateList()
         {
-            string[] tempArr = new string[] { "assets/bundled/prefabs/radtown/dmloot/dm tier1 lootbox.prefab", "assets/bundled/prefabs/radtown/dmloot/dm tier2 lootbox.prefab", "assets/bundled/prefabs/radtown/dmloot/dm tier3 lootbox.prefab" };
-            int lootBoxIndex = System.Array.IndexOf(tempArr, this.gameObjectName);
+            string[] tierCrates = new string[] { "assets/bundled/prefabs/radtown/dmloot/dm tier1 lootbox.prefab", "assets/bundled/prefabs/radtown/dmloot/dm tier2 lootbox.prefab", "assets/bundled/prefabs/radtown/dmloot/dm tier3 lootbox.prefab" };
+            int lootBoxIndex = System.Array.IndexOf(tierCrates, this.gameObjectName);
             if (lootBoxIndex != -1)
             {
-                this.randomCrateList = tempArr;
+                this.randomCrateList = tierCrates;
                 this.randomCrateIndex = lootBoxIndex;
             }
         }
@@ -106,8 +106,8 @@ namespace Core.Deployables
                 baseEntity.Spawn();
                 // The marker on the spawned entity calls the handler when the entity is destroyed,
                 // which keeps the respawn loop going.
-                LootRespawnManager KeyCardSpawnManager = baseEntity.gameObject.AddComponent<LootRespawnManager>();
-                KeyCardSpawnManager.handler = this;
+                LootRespawnManager lootRespawnManager = baseEntity.gameObject.AddComponent<LootRespawnManager>();
+                lootRespawnManager.handler = this;
 
                 if (main.codebase.config.LogManagedSpawns) { Debug.LogWarning($"[Core.Deployables] Spawned {baseEntity}@{baseEntity.transform.position}"); }
             }

@@ -16,7 +16,7 @@ namespace Core.Deployables
         /// <summary>
         /// True while a managed entity exists, so a respawn is not queued twice.
         /// </summary>
-        internal bool flag = false;
+        internal bool entitySpawned = false;
 
         private void Awake()
         {
@@ -62,7 +62,7 @@ namespace Core.Deployables
         {
             // Queues one respawn after the configured number of seconds; skipped while an entity
             // is alive.
-            if (!this.flag) InvokeHandler.Invoke(this, this.CreateEntity, main.codebase.config.KeyCardsRespawnSeconds);
+            if (!this.entitySpawned) InvokeHandler.Invoke(this, this.CreateEntity, main.codebase.config.KeyCardsRespawnSeconds);
         }
 
         private void CreateEntity()
@@ -76,9 +76,9 @@ namespace Core.Deployables
                 PoolableEx.AwakeFromInstantiate(baseEntity.gameObject);
                 baseEntity.Spawn();
                 baseEntity.gameObject.AddComponent<SpawnManager>().spawnhandler = this;
-                // Set only after a successful spawn; if creation fails the flag stays false and
+                // Set only after a successful spawn; if creation fails entitySpawned stays false and
                 // nothing more is queued.
-                this.flag = true;
+                this.entitySpawned = true;
 
                 if (main.codebase.config.LogManagedSpawns) { Debug.LogWarning($"[Core.Deployables] Spawned {baseEntity}@{baseEntity.transform.position}"); }
             }
@@ -92,8 +92,8 @@ namespace Core.Deployables
             {
                 if (!Rust.Application.isQuitting)
                 {
-                    // Clearing the flag first lets SetSpawn queue the replacement.
-                    this.spawnhandler.flag = false;
+                    // Clearing entitySpawned first lets SetSpawn queue the replacement.
+                    this.spawnhandler.entitySpawned = false;
                     this.spawnhandler.SetSpawn();
                 }
             }

@@ -455,7 +455,7 @@ namespace Core.Deployables
             return null;
         }
 
-        public int SumbEntity(SpawnGroup.SpawnEntry spawnEntry)
+        public int EntryWeight(SpawnGroup.SpawnEntry spawnEntry)
         {
             return spawnEntry.weight;
         }
@@ -464,17 +464,17 @@ namespace Core.Deployables
         {
             // The total weight is the sum of the entry weights. With a total of 0, no prefab can
             // be chosen.
-            var num = spawnGroup.prefabs.Sum(SumbEntity);
-            if (num == 0f)
+            var totalWeight = spawnGroup.prefabs.Sum(EntryWeight);
+            if (totalWeight == 0f)
             {
                 return null;
             }
             // A point is picked in the range from 0 to the total weight and walked down through
             // the entries. For example, weights 3 and 1 with a roll of 2.5 select the first entry.
-            var num2 = UnityEngine.Random.Range(0f, num);
+            var roll = UnityEngine.Random.Range(0f, totalWeight);
             foreach (var spawnEntry in spawnGroup.prefabs)
             {
-                if ((num2 -= spawnEntry.weight) <= 0f)
+                if ((roll -= spawnEntry.weight) <= 0f)
                 {
                     return spawnEntry.prefab.resourcePath;
                 }
@@ -797,15 +797,15 @@ namespace Core.Deployables
             npcMachine.InstallFromVendingOrders();
         }
 
-        public T CreateVE<T>(string string_0, Vector3 vector3_0, Quaternion quaternion_0) where T : Component
+        public T CreateVE<T>(string prefabName, Vector3 position, Quaternion rotation) where T : Component
         {
-            var gameObject = GameManager.server.FindPrefab(string_0);
+            var gameObject = GameManager.server.FindPrefab(prefabName);
             if (!gameObject) return null;
-            gameObject = Instantiate.GameObject(gameObject, vector3_0, quaternion_0);
+            gameObject = Instantiate.GameObject(gameObject, position, rotation);
             if (!gameObject) return null;
             // The prefab path is kept as the object's name so that later lookups by name can match
             // it.
-            gameObject.name = string_0;
+            gameObject.name = prefabName;
             // The object is moved into the server entity scene.
             UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(gameObject, Rust.Server.EntityScene);
             // The Spawnable component is removed before the object is activated, so the object is
@@ -1038,7 +1038,7 @@ namespace Core.Deployables
                 sign.SetFlag(BaseEntity.Flags.Locked, true, false);
                 try
                 {
-                    var num = 0;
+                    var slot = 0;
                     // The image list is taken from the first colon-separated field of the
                     // category. Within that field, each "img=" marker starts one hex-encoded URL.
                     string[] Images = pd.category.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[0].Split(new string[] { "img=" }, StringSplitOptions.RemoveEmptyEntries);
@@ -1051,26 +1051,26 @@ namespace Core.Deployables
                                 // The URL is stored as hex text. For example, "68" decodes to the
                                 // byte 0x68 before UTF-8 decoding.
                                 string url = System.Text.Encoding.UTF8.GetString(StringToByteArray(image));
-                                int frames = 0;
+                                int slotCount = 0;
                                 if (signage != null)
                                 {
                                     // A sign takes at most one still image per paintable source,
                                     // and a photo frame takes exactly one. Any extra .png or .jpg
                                     // entries are ignored.
-                                    frames = signage.paintableSources.Length;
+                                    slotCount = signage.paintableSources.Length;
                                 }
                                 else if (photoframe != null)
                                 {
-                                    frames = 1;
+                                    slotCount = 1;
                                 }
-                                // num only advances for still images, so it gives each accepted
+                                // slot only advances for still images, so it gives each accepted
                                 // image the next free texture slot: 0, 1, 2 and so on.
-                                if ((url.Contains(".png") || url.Contains(".jpg")) && num < frames)
+                                if ((url.Contains(".png") || url.Contains(".jpg")) && slot < slotCount)
                                 {
                                     // Relative paths are resolved against the configured URL
                                     // prefix. Anything starting with "http" is used as is.
                                     if (!url.StartsWith("http")) url = this.config.URLPrefix + url;
-                                    ServerMgr.Instance.StartCoroutine(DownloadSignData(url, signage, photoframe, num++));
+                                    ServerMgr.Instance.StartCoroutine(DownloadSignData(url, signage, photoframe, slot++));
                                 }
                                 else if (url.Contains(".gif"))
                                 {
@@ -1311,18 +1311,18 @@ namespace Core.Deployables
         {
             List<BasePlayer> players = Pool.Get<List<BasePlayer>>();
             Vis.Entities(position, maxDist, players, (int)Layers.Mask.Player_Server, QueryTriggerInteraction.Collide);
-            bool sleeping = false;
+            bool nearby = false;
             foreach (BasePlayer player in players)
             {
                 // Only living players who are awake and not NPCs count as nearby.
                 if (!player.IsNpc && !player.IsSleeping() && player.IsAlive())
                 {
-                    sleeping = true;
+                    nearby = true;
                     break;
                 }
             }
             Pool.FreeUnmanaged(ref players);
-            return sleeping;
+            return nearby;
         }
 
         public T DeSerilisePlugin<T>(byte[] bytes)
