@@ -249,12 +249,12 @@ namespace Core.Deployables
             {
                 // Killing is blocked for managed decals and signs, which carry the Placeholder
                 // flag. Returning false stops the kill.
-                return !((__instance as SprayCanSpray_Decal)).HasFlag(BaseEntity.Flags.Placeholder);
+                return !(__instance as SprayCanSpray_Decal).HasFlag(BaseEntity.Flags.Placeholder);
             }
 
             if (__instance is Signage)
             {
-                return !(((__instance as Signage)).HasFlag(BaseEntity.Flags.Placeholder));
+                return !(__instance as Signage).HasFlag(BaseEntity.Flags.Placeholder);
             }
             return true;
         }
@@ -831,8 +831,8 @@ namespace Core.Deployables
                 // Configured locked crates are given the set health and the Locked flag.
                 if (config.LockedCrates.Contains(lootContainer.PrefabName))
                 {
-                    (__instance as BaseCombatEntity).InitializeHealth(config.LockedCratesHealth, config.LockedCratesHealth);
-                    (__instance as LootContainer).SetFlag(BaseEntity.Flags.Locked, true);
+                    lootContainer.InitializeHealth(config.LockedCratesHealth, config.LockedCratesHealth);
+                    lootContainer.SetFlag(BaseEntity.Flags.Locked, true);
                 }
 
                 foreach (var container in customLootContainer)
