@@ -169,12 +169,12 @@ namespace Core.Deployables
                 try
                 {
                     Debug.LogWarning("[Core.Deployables] Creating " + LootSpawnerHandlers.Count().ToString() + " Loot Spawner Managers.");
-                    foreach (var LootSpawnerHandler in GameObject.FindObjectsByType<LootSpawnerHandler>(FindObjectsSortMode.None))
+                    foreach (var lootSpawnerHandler in GameObject.FindObjectsByType<LootSpawnerHandler>(FindObjectsSortMode.None))
                     {
                         // Pending respawns are cancelled before the first entity is created, so
                         // timers do not stack.
-                        LootSpawnerHandler.CancelInvoke("RespawnLootbox");
-                        LootSpawnerHandler.InitializeFirstEntity();
+                        lootSpawnerHandler.CancelInvoke("RespawnLootbox");
+                        lootSpawnerHandler.InitializeFirstEntity();
                     }
                 }
                 catch
