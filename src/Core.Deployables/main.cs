@@ -713,8 +713,8 @@ namespace Core.Deployables
             // repeats for as long as the container exists. The minutes are turned into seconds
             // with a floor of 60. For example, a range of 5 to 10 gives 300 to 600 seconds.
             lootContainer.Invoke(() => { ContainerRespawner(lootContainer, lootableContainerData); }, Mathf.Clamp(UnityEngine.Random.Range(lootableContainerData.refreshRateMin, lootableContainerData.refreshRateMax) * 60, 60, int.MaxValue));
-            // The float overload of Random.Range is used with the two limits as floats, so the
-            // result is truncated when it is turned into an int slot count.
+            // The int overload of Random.Range leaves out the maximum, so limits of 1 and 3 give
+            // one or two items.
             var amountToSpawn = UnityEngine.Random.Range(lootableContainerData.spawnAmountMin, lootableContainerData.spawnAmountMax);
             // The inventory is sized to the number of items that will be spawned.
             lootContainer.inventory.ServerInitialize(null, amountToSpawn);
