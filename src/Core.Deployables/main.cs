@@ -1109,21 +1109,18 @@ namespace Core.Deployables
                     return;
                 if (Images == null || Images.Count == 0)
                 {
-                    if (gif.Images.Count != 0)
+                    Images = new List<uint>();
+                    foreach (var img in gif.Images)
                     {
-                        Images = new List<uint>();
-                        foreach (var img in gif.Images)
+                        // Every frame is stored once in FileStorage under the sign's network
+                        // ID. Its CRC is recorded in PaintedSigns so that ShutdownHook can
+                        // remove it later.
+                        uint crc = FileStorage.server.Store(ImageToByteArray(img.Image), FileStorage.Type.png, sign.net.ID);
+                        if (!main.codebase.PaintedSigns.ContainsKey(crc))
                         {
-                            // Every frame is stored once in FileStorage under the sign's network
-                            // ID. Its CRC is recorded in PaintedSigns so that ShutdownHook can
-                            // remove it later.
-                            uint crc = FileStorage.server.Store(ImageToByteArray(img.Image), FileStorage.Type.png, sign.net.ID);
-                            if (!main.codebase.PaintedSigns.ContainsKey(crc))
-                            {
-                                main.codebase.PaintedSigns.Add(crc, sign.net.ID);
-                            }
-                            Images.Add(crc);
+                            main.codebase.PaintedSigns.Add(crc, sign.net.ID);
                         }
+                        Images.Add(crc);
                     }
                 }
                 
